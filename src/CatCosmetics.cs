@@ -208,8 +208,7 @@ namespace CatCosmetics
             if (!SteamClient.IsValid)
                 yield break;
 
-            ulong steamId64 = SteamClient.SteamId.Value;
-            string me = steamId64.ToString();
+            string me = SteamClient.SteamId.Value.ToString();
 
             HashSet<CosmeticAsset> seen = new HashSet<CosmeticAsset>();
 
